@@ -1,0 +1,291 @@
+using System;
+using System.IO;
+using System.Collections.Generic;
+
+/*
+Element list and element definition
+*/
+
+// Generic all purpose Element Class
+class ELEM
+{
+    public PLC plc;
+    public ELEM(PLC PlcOwner)
+    {
+        plc = PlcOwner;
+    }
+
+    /*----------------------------------*/
+    /* TEXT OR MEMORY TRANSLATION       */
+    /*----------------------------------*/
+    // all marker string for element type
+    public virtual string Marker()
+    {
+        return "*Error* ELEM Marker";
+    }		
+    // write the element to a text stream
+    public virtual void WriteToTextStream(StreamWriter sw, string Indent)
+    {
+        sw.WriteLine(Indent + Marker() + "*ERROR* ELEM WriteToTextStream : can't be used");
+    }		
+    // load the element from a text stream
+    public virtual unsafe void LoadFromTextStream(StreamReader sr, int* LineCounter)
+    {
+        Console.WriteLine("*ERROR* ELEM LoadFromTextStream : can't be used");
+    }						
+
+    /*----------------------------------*/
+    /* COMPILER CODE GENERATION         */
+    /*----------------------------------*/
+    // Called by one compiler pass upon each element
+    public virtual void CompilePass1(PLC_COMPILER Compiler)
+    { }
+    // Called by one compiler pass upon each element
+    public virtual void CompilePass2C(PLC_COMPILER_C Compiler,string StateInOut)
+    {
+	    // The format string has no placeholder, so the marker is not included in the message.
+	    Compiler.CompileError(String.Format("ELEM Compile Pass2 not programmed", Marker()));
+	    return;
+    }				
+    // Called by one compiler pass upon each element
+    public virtual void CompilePass2VM(PLC_COMPILER_VM Compiler, string StateInOut)
+    {
+	    Compiler.CompileError(String.Format("ELEM Compile Pass2 not programmed", Marker()));
+	    return ;
+    }
+
+}	// the class ELEM
+
+
+/*------------------------------------*/
+/* GENERAL LISTS OF ELEMENTS          */
+/*------------------------------------*/
+class ELEM_LIST : ELEM
+{
+    /// <summary>
+    /// Children are kept in insertion order, and every pass visits them in that order.
+    /// </summary>
+    public readonly List<ELEM> items = new List<ELEM>();
+    public ELEM_LIST(PLC PlcOwner) : base(PlcOwner) { }
+    public override string Marker() { return "LIST"; }
+
+    public int Count() { return items.Count; }
+    public void Add(ELEM item)
+    {
+        items.Add(item);
+    }
+    public override void WriteToTextStream(StreamWriter sw, string Indent)
+    {
+        ELEM item = null;
+        // The list is written as its marker, children indented four spaces, then END.
+        sw.WriteLine(Indent + Marker());
+        foreach (ELEM litem in items)
+        {
+            item = litem;
+            item.WriteToTextStream(sw, Indent + "    ");
+        }
+        sw.WriteLine(Indent + "END");
+	    return;
+    }
+    public override void CompilePass1(PLC_COMPILER Compiler)
+    {
+        ELEM item;
+        foreach (ELEM litem in items)
+        {
+            item = litem;
+            item.CompilePass1(Compiler);
+        }
+    }
+    public override void CompilePass2C(PLC_COMPILER_C Compiler,string StateInOut)
+    {
+        ELEM item;
+        foreach (ELEM litem in items)
+        {
+            item = litem;
+            item.CompilePass2C(Compiler, StateInOut );
+        }
+    }
+    // Called by one compiler pass upon each element
+    public override void CompilePass2VM(PLC_COMPILER_VM Compiler, string StateInOut)
+    {
+        ELEM item;
+        foreach (ELEM litem in items)
+        {
+            item = litem;
+            item.CompilePass2VM(Compiler, StateInOut);
+        }
+    }		
+};	// class ELEM_LIST : ELEM
+
+partial class ELEM_IO_LIST : ELEM_LIST
+{
+    public ELEM_IO_LIST(PLC PlcOwner) : base(PlcOwner) { }
+    public override string Marker() { return "IO_LIST"; }
+    public override unsafe void LoadFromTextStream(StreamReader sr, int* LineCounter)
+    {
+        string lin = null;
+        lin = "";
+        while (true)
+        {
+            lin = sr.ReadLine();
+            if (lin== null)
+                break;
+            (*LineCounter)++;
+            lin = lin.Trim();
+            // A line containing " at " is taken as the older format before the INPUT, OUTPUT and
+            // RELAY prefixes are tested.
+            if (lin.IndexOf(" at ") != -1) { OldFormat0_1_IO(lin); }
+            else if (lin.StartsWith("INPUT")) { Add(new ELEM_IO_INPUT(plc,lin)); }
+            else if (lin.StartsWith("OUTPUT")) { Add(new ELEM_IO_OUTPUT(plc,lin)); }
+            else if (lin.StartsWith("RELAY")) { Add(new ELEM_IO_RELAY(plc, lin)); }
+            else if (lin.CompareTo("END") == 0) {  break;}
+            else if (lin.Length != 0)
+            {
+                Console.WriteLine("Ignored : " + lin);
+            }
+        }
+    }
+}
+
+/*------------------------------------*/
+/* Target list for compilation        */
+/* currently just one Target          */
+/*------------------------------------*/
+class ELEM_TARGET : ELEM
+{
+    public string micro;
+    public int cycleTime;
+    public int mcuClock;
+    public int baudRate;
+    public string compiled;
+    public ELEM_IO_LIST io_list;
+
+    public ELEM_TARGET(PLC PlcOwner) : base(PlcOwner)
+    {
+        io_list = new ELEM_IO_LIST(PlcOwner);
+        Console.WriteLine("Target created");
+    }
+    public override string Marker() { return "TARGET"; }
+    public override void WriteToTextStream(StreamWriter sw, string Indent)
+    {
+        sw.WriteLine(Indent + Marker());
+        sw.WriteLine(Indent + "    MICRO=" + micro);
+        sw.WriteLine(Indent + "    CYCLE={0}", cycleTime);
+        sw.WriteLine(Indent + "    CRYSTAL={0}", mcuClock);
+        sw.WriteLine(Indent + "    BAUD={0}", baudRate);
+        sw.WriteLine(Indent + "    COMPILED=" + compiled);	// save target compile name
+        ((ELEM_LIST)io_list).WriteToTextStream(sw, Indent + "    ");			// write IO List
+        sw.WriteLine(Indent + "END");// close
+	    return;
+    }
+    public override unsafe void LoadFromTextStream(StreamReader sr, int* LineCounter)
+    {
+        string lin = null;
+        lin = "";
+        while (true)
+        {
+            lin = sr.ReadLine();
+            if (lin == null)
+                break;
+            (*LineCounter)++;
+            lin = lin.Trim();
+            // The IO list is read from the same reader, so it consumes lines up to its own END
+            // before target parsing resumes.
+            if (lin.CompareTo("IO LIST") == 0) 
+            { io_list.LoadFromTextStream(sr, LineCounter); }
+            else if (lin.StartsWith("MICRO=")) 
+            {
+                // Everything after the first '=' is kept, so values may themselves contain '='.
+                micro = lin.Substring(lin.IndexOf("=") + 1);
+                Module1.FindOldMcu(micro);
+
+            }
+            else if (lin.StartsWith("CYCLE=")) { cycleTime = (int)(System.Convert.ToUInt32(lin.Substring(lin.IndexOf("=") + 1))); }
+            else if (lin.StartsWith("CRYSTAL=")) { mcuClock = (int)(System.Convert.ToUInt32(lin.Substring(lin.IndexOf("=") + 1))); }
+            else if (lin.StartsWith("BAUD=")) { baudRate = (int)(System.Convert.ToUInt32(lin.Substring(lin.IndexOf("=") + 1))); }
+            else if (lin.StartsWith("COMPILED=")) { compiled = (lin.Substring(lin.IndexOf("=") + 1)); }
+            else if ((lin.CompareTo("END") == 0)) { break; }
+            // hack so we can load older type of files (use PROGRAM as a closing tag for everything)
+            else if ((lin.CompareTo("PROGRAM") == 0)) { break; }
+            // anything else is ignored
+            else if (lin.Length != 0) { Console.WriteLine("Ignored : " + lin); }
+        }
+    }
+
+    public override void CompilePass1(PLC_COMPILER Compiler)
+    { ((ELEM_LIST)io_list).CompilePass1(Compiler); }
+    public override void CompilePass2C(PLC_COMPILER_C Compiler, string StateInOut)
+    {
+        Compiler.OutH(String.Format("// MICRO    = {0}", micro));
+        Compiler.OutH(String.Format("// CYCLE    = {0}", cycleTime));
+        Compiler.OutH(String.Format("// CRYSTAL  = {0}", mcuClock));
+        Compiler.OutH(String.Format("// BAUD     = {0}", baudRate));
+        Compiler.OutH(String.Format("// COMPILED = {0}", compiled));
+        ((ELEM_LIST)io_list).CompilePass2C(Compiler ,StateInOut );
+    }
+    // Called by one compiler pass upon each element
+    public override void CompilePass2VM(PLC_COMPILER_VM Compiler, string StateInOut)
+    {
+        Compiler.vmComment("");
+        Compiler.vmComment("Target : "+micro);
+        ((ELEM_LIST)io_list).CompilePass2VM(Compiler, StateInOut);
+    }
+}
+
+class ELEM_TARGET_LIST : ELEM_LIST
+{
+    public ELEM_TARGET_LIST(PLC PlcOwner) : base(PlcOwner) { }
+    public override string Marker() { return "TARGET_LIST"; }
+}
+
+/*------------------------------------*/
+// structure elements for I/O
+class ELEM_IO : ELEM
+{
+    public string name;
+    public string port;
+    public int size;
+    public int pin;
+    public int bit;
+    /// <summary>
+    /// The constructor ignores str, so name, port, pin and bit keep their defaults.
+    /// </summary>
+    public ELEM_IO(PLC PlcOwner,string str) : base(PlcOwner) { }
+    public override string Marker() { return "IO"; }
+
+    public override void WriteToTextStream(StreamWriter sw, string Indent)
+    {
+        sw.WriteLine(Indent + Marker() + " " + name + " {0}:#{1}", port, bit);
+    }
+
+    public override void CompilePass1(PLC_COMPILER Compiler)
+    {
+        // IO bits go into addressing space 0, with the port as the var name and BitN as the bit
+        // name.
+        Compiler.AddBit(name, 0, String.Format("{0}", port), String.Format("Bit{0}", bit));
+    }
+    public override void CompilePass2C(PLC_COMPILER_C Compiler, string StateInOut)
+    {   }
+    // Called by one compiler pass upon each element
+    public override void CompilePass2VM(PLC_COMPILER_VM Compiler, string StateInOut)
+    {
+        Compiler.vmComment("");
+        Compiler.vmComment(String.Format("{0} = {1}:#{2}", name, port, bit));
+    }
+};
+
+class ELEM_IO_INPUT : ELEM_IO
+{
+    public ELEM_IO_INPUT(PLC PlcOwner,string str) : base(PlcOwner, str) { }
+    public override string Marker() { return "INPUT"; }
+}
+class ELEM_IO_OUTPUT : ELEM_IO
+{
+    public ELEM_IO_OUTPUT(PLC PlcOwner,string str) : base(PlcOwner, str) { }
+    public override string Marker() { return "OUTPUT"; }
+}
+class ELEM_IO_RELAY : ELEM_IO
+{
+    public ELEM_IO_RELAY(PLC PlcOwner, string str) : base(PlcOwner, str) { }
+    public override string Marker() { return "RELAY"; }
+}
