@@ -131,9 +131,10 @@ class ELEM_ONE_SHOT_RISING : ELEM_LEAF
         Compiler.Begin(Marker(), name);
         // The input is kept in $scratch so that the stored one-shot bit receives the input value
         // rather than the output.
-        Compiler.OutC(String.Format("{0} // $scratch = {1}", Compiler.AssignBit("$scratch", Compiler.GetBit(StateInOut)), StateInOut));
-        Compiler.OutC(String.Format("if ( {0} ) {1}; // if ($scratch) {2} = false",
-                                 Compiler.GetBit("$scratch"), Compiler.ClearBit(name), name));
+        Compiler.OutC(String.Format("{0}; // $scratch = {1}", Compiler.AssignBit("$scratch", Compiler.GetBit(StateInOut)), StateInOut));
+        // The input was already on last scan when the store bit is set, so no pulse is given.
+        Compiler.OutC(String.Format("if ( {0} ) {1}; // if ({2}) {3} = false",
+                                 Compiler.GetBit(name), Compiler.ClearBit(StateInOut), name, StateInOut));
         Compiler.OutC(String.Format("{0}; // {1} = $scratch", Compiler.AssignBit(name, Compiler.GetBit("$scratch")), name));
         Compiler.End(Marker(), name);
     }
@@ -182,7 +183,7 @@ class ELEM_ONE_SHOT_FALLING : ELEM_LEAF
         Compiler.Begin(Marker(), name);
         // The input is saved to $scratch first, because the lines below overwrite StateInOut. The
         // store bit must get the original input value.
-        Compiler.OutC(String.Format("{0} // $scratch = {1}", Compiler.AssignBit("$scratch", Compiler.GetBit(StateInOut)), StateInOut));
+        Compiler.OutC(String.Format("{0}; // $scratch = {1}", Compiler.AssignBit("$scratch", Compiler.GetBit(StateInOut)), StateInOut));
         // The output is true only when the input is false now and the store bit shows it was true
         // last scan. That is the falling edge.
         Compiler.OutC(String.Format("if ( !{0} ) {{ // if (!{1})", Compiler.GetBit(StateInOut), StateInOut));
@@ -368,7 +369,7 @@ class ELEM_EQU : ELEM_LEAF
         Compiler.vmSub("");
         //// if op1 - op2 != 0; then line is not equal
         Compiler.vmSkipIfFlagSet("EQ");
-        Compiler.vmClear(StateInOut);
+        Compiler.vmClearBit(StateInOut);
 
         Compiler.vmLabel(labelNext);
     }

@@ -67,6 +67,10 @@ class ELEM_RUNG : ELEM_LIST
             {
                 Add(new ELEM_TOF(plc, line));
             }
+            else if (line.StartsWith("RTO "))
+            {
+                Add(new ELEM_RTO(plc, line));
+            }
             else if (line.StartsWith("CTC "))
             {
                 Add(new ELEM_CTC(plc, line));
@@ -142,9 +146,22 @@ class ELEM_SERIES : ELEM_RUNG
     {
         Compiler.Begin(Marker(), "");
         Compiler.Indent(1);
-        base.CompilePass2C(Compiler, StateInOut);
+        foreach (ELEM elem in items)
+        {
+            elem.CompilePass2C(Compiler, StateInOut);
+        }
         Compiler.Indent(-1);
         Compiler.End(Marker(), "");
+    }
+
+    public override void CompilePass2VM(PLC_COMPILER_VM Compiler, String StateInOut)
+    {
+        Compiler.vmComment("");
+        Compiler.vmComment(Marker());
+        foreach (ELEM elem in items)
+        {
+            elem.CompilePass2VM(Compiler, StateInOut);
+        }
     }
 }
 
@@ -169,6 +186,7 @@ class ELEM_PARALLEL : ELEM_RUNG
     {
         parThis = Compiler.AllocateBitOneShot("$parThis");
         parOut = Compiler.AllocateBitOneShot("$parOut");
+        base.CompilePass1(Compiler);
     }
     
     public override void CompilePass2C(PLC_COMPILER_C Compiler, String StateInOut)
@@ -192,6 +210,25 @@ class ELEM_PARALLEL : ELEM_RUNG
         Compiler.OutC(string.Format("{0}; // {1} = {2}", Compiler.AssignBit(StateInOut, Compiler.GetBit(parOut)), StateInOut, parOut));
 
         Compiler.End(Marker(), "");
+    }
+
+    // The VM pass of the same circuit: each branch runs on a copy of the input in parThis, and
+    // parOut ORs the branches.
+    public override void CompilePass2VM(PLC_COMPILER_VM Compiler, String StateInOut)
+    {
+        Compiler.vmComment("");
+        Compiler.vmComment(Marker());
+        Compiler.vmClearBit(parOut);
+        foreach (ELEM elem in items)
+        {
+            Compiler.vmGetBit(StateInOut);
+            Compiler.vmPutBit(parThis);
+            elem.CompilePass2VM(Compiler, parThis);
+            Compiler.vmSkipIfBitClear(parThis);
+            Compiler.vmSetBit(parOut);
+        }
+        Compiler.vmGetBit(parOut);
+        Compiler.vmPutBit(StateInOut);
     }
 }
 

@@ -37,7 +37,8 @@ class ELEM_COMMENT : ELEM_LEAF
     {
         // mimic the original LDMicro indentation :
         // Indentation is passed by a rung object to each of its ELEM object
-        sw.WriteLine(Indent + Marker() + " " + this.comment);
+        // The stored line begins with the marker already.
+        sw.WriteLine(Indent + this.comment);
     }
 }
 

@@ -24,6 +24,35 @@ class PLC : IDisposable
     {
     }
 
+    /// <summary>
+    /// Reads a .ld file, "LDmicro0.1" then the target's lines up to PROGRAM and the rungs, or a
+    /// .ld2 file as WriteToTextStream writes it. The target read becomes selTarget.
+    /// </summary>
+    public void LoadFromFile(string path)
+    {
+        StreamReader sr = null;
+        string lin = null;
+        int LineCounter = 0;
+        sr = File.OpenText(path);
+        while ((lin = sr.ReadLine()) != null)
+        {
+            LineCounter++;
+            lin = lin.Trim();
+            if (lin.CompareTo("LDmicro0.1") == 0 || lin.CompareTo("TARGET") == 0)
+            {
+                selTarget = new ELEM_TARGET(this);
+                selTarget.LoadFromTextStream(sr, ref LineCounter);
+                targets.Add(selTarget);
+            }
+            // in a .ld file the target's loading has read PROGRAM already
+            if (lin.CompareTo("LDmicro0.1") == 0 || lin.CompareTo("PROGRAM") == 0)
+            {
+                program.LoadFromTextStream(sr, ref LineCounter);
+            }
+        }
+        sr.Close();
+    }
+
     public void SaveToFile(string path)
     {
         StreamWriter sr = null;
@@ -44,15 +73,14 @@ class PLC : IDisposable
     }
 
     /// <summary>
-    /// The value is in microseconds, like timer delays. 10 * 1000 is a 10 ms cycle, so a timer's
-    /// period is its delay divided by 10000.
+    /// The value is in microseconds, like timer delays: the selected target's CYCLE=. Under
+    /// CYCLE=10000, a 10 ms cycle, a timer's period is its delay divided by 10000.
     /// </summary>
     public int CycleTime()
     {
         int CycleTime;
 
-        // For now, just a default of 10 milliseconds for most targets... not sure if this matters
-        CycleTime = 10 * 1000; 
+        CycleTime = selTarget.cycleTime;
         return CycleTime;
 	}
 

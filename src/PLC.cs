@@ -151,6 +151,12 @@ partial class PLC_COMPILER
         }
         return false;
     }
+    // true when Bits holds a bit of that name
+    protected bool IsBitAllocated(string Name)
+    {
+        PLC_BIT_SYMBOL bit = null;
+        return FindBit(Name, ref bit);
+    }
 
     public void Indent(int Tabs)
     {
@@ -202,10 +208,19 @@ partial class PLC_COMPILER
 	    return Msg;
     }
 
-    // this is not doing what the name claim, it is not allocated
+    // Allocate a new label, PREFIXn, with the first sequence number N from 0 that Labels does not
+    // hold yet
     public string AllocateLabelOneShot(string Prefix)
     {
-	    return "========> Implements Label one shot";
+        int i = 0;
+        string Name = null;
+        for (i = 0; IsLabelAllocated(Prefix + i); i++)
+        {
+        }
+
+        Name = Prefix + i;
+        Labels.Add(new PLC_LABEL_SYMBOL(Name));
+        return Name;
     }
 
     // create a new bit with NAME, NAME:#BIT_ADDRESS_SPACE will be VAR:#BITNAME
@@ -405,6 +420,39 @@ class PLC_COMPILER_C : PLC_COMPILER
         }
     }
 
+    // a bit is written directly unless its addressing space is not expanded, then its $plc macro
+    // is written; a bit that is not allocated has no macro
+    protected bool ExpandBit(string Name)
+    {
+        PLC_BIT_SYMBOL bit = null;
+        if (!FindBit(Name, ref bit))
+        {
+            return true;
+        }
+        return !(
+            ((bit.AddrsSpace == 0) && !ExpandReplaceMacroBitIO) ||
+            ((bit.AddrsSpace == 1) && !ExpandReplaceMacroBitInternal) ||
+            ((bit.AddrsSpace == 2) && !ExpandReplaceMacroBitExternal) ||
+            ((bit.AddrsSpace == 3) && !ExpandReplaceMacroBitSpecial)
+        );
+    }
+    public string GetBit(string src)
+    {
+        return MacroGetBit(src, ExpandBit(src));
+    }
+    public string AssignBit(string dest, string src)
+    {
+        return MacroAssignBit(dest, src, ExpandBit(dest));
+    }
+    public string SetBit(string dest)
+    {
+        return MacroSetBit(dest, ExpandBit(dest));
+    }
+    public string ClearBit(string dest)
+    {
+        return MacroClearBit(dest, ExpandBit(dest));
+    }
+
     /*****************************/
     /*   Compiler stream output  */
     /*****************************/
@@ -447,12 +495,7 @@ class PLC_COMPILER_C : PLC_COMPILER
                 // The outer loop only detects whether any bit lies in a non-expanded address
                 // space; the inner loop then writes all macros at once and the break stops the
                 // header from being emitted twice.
-                if (
-                    ((bit.AddrsSpace == 0) && !ExpandReplaceMacroBitIO) ||
-                    ((bit.AddrsSpace == 1) && !ExpandReplaceMacroBitInternal) ||
-                    ((bit.AddrsSpace == 2) && !ExpandReplaceMacroBitExternal) ||
-                    ((bit.AddrsSpace == 3) && !ExpandReplaceMacroBitSpecial)
-                )
+                if (!ExpandBit(bit.SymbolName))
                 {
                     // generate header only if we are not expanding any of the bits macros
                     // we may expand one address space, but not all
@@ -469,12 +512,7 @@ class PLC_COMPILER_C : PLC_COMPILER
                     foreach (PLC_BIT_SYMBOL ibit in Bits)
                     {
                         bit = ibit;
-                        if (
-                                 ((bit.AddrsSpace == 0) && !ExpandReplaceMacroBitIO) ||
-                                 ((bit.AddrsSpace == 1) && !ExpandReplaceMacroBitInternal) ||
-                                 ((bit.AddrsSpace == 2) && !ExpandReplaceMacroBitExternal) ||
-                                 ((bit.AddrsSpace == 3) && !ExpandReplaceMacroBitSpecial)
-                           )
+                        if (!ExpandBit(bit.SymbolName))
                         {
                             // Each bit gets get, assign, set and clear macros; set and clear
                             // expand through the assign macro.
@@ -589,6 +627,7 @@ class PLC_COMPILER_VM : PLC_COMPILER
 
     public void vmSetBit(string bitName, string comment)
     {
+        vmWriteLine("vmSetBit", BitSyntaxName(bitName), comment);
     }
     public void vmSetBit(string bitName)
     {
@@ -597,6 +636,7 @@ class PLC_COMPILER_VM : PLC_COMPILER
     }
     public void vmClearBit(string bitName, string comment)
     {
+        vmWriteLine("vmClearBit", BitSyntaxName(bitName), comment);
     }
     public void vmClearBit(string bitName)
     {
@@ -604,6 +644,7 @@ class PLC_COMPILER_VM : PLC_COMPILER
     }
     public void vmGetBit(string bitName, string comment)
     {
+        vmWriteLine("vmGetBit", BitSyntaxName(bitName), comment);
     }
     public void vmGetBit(string bitName)
     {
@@ -611,6 +652,7 @@ class PLC_COMPILER_VM : PLC_COMPILER
     }
     public void vmPutBit(string bitName, string comment)
     {
+        vmWriteLine("vmPutBit", BitSyntaxName(bitName), comment);
     }
     public void vmPutBit(string bitName)
     {
@@ -618,6 +660,7 @@ class PLC_COMPILER_VM : PLC_COMPILER
     }
     public void vmSkipIfBitSet(string bitName,string comment)
     {
+        vmWriteLine("vmSkipIfBitSet", BitSyntaxName(bitName), comment);
     }
     public void vmSkipIfBitSet(string bitName)
     {
@@ -625,6 +668,7 @@ class PLC_COMPILER_VM : PLC_COMPILER
     }
     public void vmSkipIfBitClear(string bitName, string comment)
     {
+        vmWriteLine("vmSkipIfBitClear", BitSyntaxName(bitName), comment);
     }
     public void vmSkipIfBitClear(string bitName)
     {
@@ -637,6 +681,7 @@ class PLC_COMPILER_VM : PLC_COMPILER
     }
     public void vmClear(string varDest, string comment)
     {
+        vmWriteLine("vmClear", varDest, comment);
     }
     public void vmLoadA(int value)
     {

@@ -8,6 +8,63 @@ internal class Module1
 		return value ? ifTrue : ifFalse;
 	}
 
+	// A literal operand starts with a digit or '-', or is a quoted character such as 'A'; anything
+	// else is a variable name.
+	internal static bool IsNumber(string operand)
+	{
+		return operand.Length > 0 && (Char.IsDigit(operand[0]) || operand[0] == '-' || operand[0] == '\'');
+	}
+
+	// Micros that a .ld file names on its MICRO= line (names that share a pinout share a row), and
+	// their package pins that are digital IO: pin=PORT+BIT, so 2=A0 is bit 0 of port A.
+	static readonly string[,] OldMcuTable =
+	{
+		{ "Microchip PIC16F877 40-PDIP, Microchip PIC16F887 40-PDIP",
+		  "2=A0 3=A1 4=A2 5=A3 6=A4 7=A5 8=E0 9=E1 10=E2 15=C0 16=C1 17=C2 18=C3 19=D0 20=D1 21=D2 22=D3 " +
+		  "23=C4 24=C5 25=C6 26=C7 27=D4 28=D5 29=D6 30=D7 33=B0 34=B1 35=B2 36=B3 37=B4 38=B5 39=B6 40=B7" },
+		{ "Microchip PIC16F876 28-PDIP or 28-SOIC, Microchip PIC16F886 28-PDIP or 28-SOIC",
+		  "2=A0 3=A1 4=A2 5=A3 6=A4 7=A5 11=C0 12=C1 13=C2 14=C3 15=C4 16=C5 17=C6 18=C7 " +
+		  "21=B0 22=B1 23=B2 24=B3 25=B4 26=B5 27=B6 28=B7" },
+		{ "Microchip PIC16F628 18-PDIP or 18-SOIC, Microchip PIC16F88 18-PDIP or 18-SOIC, Microchip PIC16F819 18-PDIP or 18-SOIC",
+		  "1=A2 2=A3 3=A4 4=A5 6=B0 7=B1 8=B2 9=B3 10=B4 11=B5 12=B6 13=B7 15=A6 16=A7 17=A0 18=A1" },
+		{ "Atmel AVR ATmega8 28-PDIP",
+		  "2=D0 3=D1 4=D2 5=D3 6=D4 11=D5 12=D6 13=D7 14=B0 15=B1 16=B2 17=B3 18=B4 19=B5 " +
+		  "23=C0 24=C1 25=C2 26=C3 27=C4 28=C5" },
+		{ "Atmel AVR ATmega16 40-PDIP, Atmel AVR ATmega32 40-PDIP",
+		  "1=B0 2=B1 3=B2 4=B3 5=B4 6=B5 7=B6 8=B7 14=D0 15=D1 16=D2 17=D3 18=D4 19=D5 20=D6 21=D7 " +
+		  "22=C0 23=C1 24=C2 25=C3 26=C4 27=C5 28=C6 29=C7 33=A7 34=A6 35=A5 36=A4 37=A3 38=A2 39=A1 40=A0" },
+		{ "Atmel AVR ATmega162 40-PDIP",
+		  "1=B0 2=B1 3=B2 4=B3 5=B4 6=B5 7=B6 8=B7 10=D0 11=D1 12=D2 13=D3 14=D4 15=D5 16=D6 17=D7 " +
+		  "21=C0 22=C1 23=C2 24=C3 25=C4 26=C5 27=C6 28=C7 29=E2 30=E1 31=E0 " +
+		  "32=A7 33=A6 34=A5 35=A4 36=A3 37=A2 38=A1 39=A0" },
+		{ "Atmel AVR ATmega128 64-TQFP, Atmel AVR ATmega64 64-TQFP",
+		  "2=E0 3=E1 4=E2 5=E3 6=E4 7=E5 8=E6 9=E7 10=B0 11=B1 12=B2 13=B3 14=B4 15=B5 16=B6 17=B7 " +
+		  "18=G3 19=G4 25=D0 26=D1 27=D2 28=D3 29=D4 30=D5 31=D6 32=D7 33=G0 34=G1 " +
+		  "35=C0 36=C1 37=C2 38=C3 39=C4 40=C5 41=C6 42=C7 43=G2 " +
+		  "44=A7 45=A6 46=A5 47=A4 48=A3 49=A2 50=A1 51=A0 54=F7 55=F6 56=F5 57=F4 58=F3 59=F2 60=F1 61=F0" },
+	};
+
+	// The pins of the micro that the last MICRO= line named, null when the table lacks it.
+	internal static string OldMcuPins;
+
+	internal static void FindOldMcu(string micro)
+	{
+		int index = 0;
+		OldMcuPins = null;
+		while (index < OldMcuTable.GetLength(0))
+		{
+			if (Array.IndexOf(OldMcuTable[index, 0].Split(", "), micro) >= 0)
+			{
+				OldMcuPins = OldMcuTable[index, 1];
+				return;
+			}
+
+			index = index + 1;
+		}
+
+		Console.WriteLine("Unknown micro {0} : its IO list gets no ports", micro);
+	}
+
 	internal static bool IsOptionArg(string arg)
 	{
 		// Throws on an empty string, so callers must ensure arg has at least one character.

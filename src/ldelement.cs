@@ -29,7 +29,7 @@ class ELEM
         sw.WriteLine(Indent + Marker() + "*ERROR* ELEM WriteToTextStream : can't be used");
     }		
     // load the element from a text stream
-    public virtual unsafe void LoadFromTextStream(StreamReader sr, int* LineCounter)
+    public virtual void LoadFromTextStream(StreamReader sr, ref int LineCounter)
     {
         Console.WriteLine("*ERROR* ELEM LoadFromTextStream : can't be used");
     }						
@@ -121,7 +121,7 @@ partial class ELEM_IO_LIST : ELEM_LIST
 {
     public ELEM_IO_LIST(PLC PlcOwner) : base(PlcOwner) { }
     public override string Marker() { return "IO_LIST"; }
-    public override unsafe void LoadFromTextStream(StreamReader sr, int* LineCounter)
+    public override void LoadFromTextStream(StreamReader sr, ref int LineCounter)
     {
         string lin = null;
         lin = "";
@@ -130,7 +130,7 @@ partial class ELEM_IO_LIST : ELEM_LIST
             lin = sr.ReadLine();
             if (lin== null)
                 break;
-            (*LineCounter)++;
+            LineCounter++;
             lin = lin.Trim();
             // A line containing " at " is taken as the older format before the INPUT, OUTPUT and
             // RELAY prefixes are tested.
@@ -144,6 +144,32 @@ partial class ELEM_IO_LIST : ELEM_LIST
                 Console.WriteLine("Ignored : " + lin);
             }
         }
+    }
+    // A .ld IO line, "Xstart at 2" : name, "at", package pin of the micro that Module1.FindOldMcu
+    // found. The pin gives the port and bit, none when the micro or the pin is unknown.
+    void OldFormat0_1_IO(string lin)
+    {
+        string[] ss = lin.Split(' ');
+        string pins = " " + Module1.OldMcuPins + " ";
+        int at = pins.IndexOf(" " + ss[2] + "=");
+        // port and bit as ELEM_IO.WriteToTextStream writes them, PORTA:#0
+        string portBit = ":#0";
+        if (at != -1)
+        {
+            at = at + ss[2].Length + 2;
+            portBit = String.Format("PORT{0}:#{1}", pins[at], pins[at + 1]);
+        }
+        ELEM_IO io = null;
+        if (lin.StartsWith("X")) { io = new ELEM_IO_INPUT(plc, "INPUT " + ss[0] + " " + portBit); }
+        else if (lin.StartsWith("Y")) { io = new ELEM_IO_OUTPUT(plc, "OUTPUT " + ss[0] + " " + portBit); }
+        else if (lin.StartsWith("R")) { io = new ELEM_IO_RELAY(plc, "RELAY " + ss[0] + " " + portBit); }
+        else
+        {
+            Console.WriteLine("Ignored : " + lin);
+            return;
+        }
+        io.pin = Convert.ToInt32(ss[2]);
+        Add(io);
     }
 }
 
@@ -178,7 +204,7 @@ class ELEM_TARGET : ELEM
         sw.WriteLine(Indent + "END");// close
 	    return;
     }
-    public override unsafe void LoadFromTextStream(StreamReader sr, int* LineCounter)
+    public override void LoadFromTextStream(StreamReader sr, ref int LineCounter)
     {
         string lin = null;
         lin = "";
@@ -187,12 +213,13 @@ class ELEM_TARGET : ELEM
             lin = sr.ReadLine();
             if (lin == null)
                 break;
-            (*LineCounter)++;
+            LineCounter++;
             lin = lin.Trim();
-            // The IO list is read from the same reader, so it consumes lines up to its own END
-            // before target parsing resumes.
-            if (lin.CompareTo("IO LIST") == 0) 
-            { io_list.LoadFromTextStream(sr, LineCounter); }
+            // The IO list, "IO LIST" in a .ld file and its marker "IO_LIST" in a .ld2 file, is read
+            // from the same reader, so it consumes lines up to its own END before target parsing
+            // resumes.
+            if (lin.CompareTo("IO LIST") == 0 || lin.CompareTo(io_list.Marker()) == 0)
+            { io_list.LoadFromTextStream(sr, ref LineCounter); }
             else if (lin.StartsWith("MICRO=")) 
             {
                 // Everything after the first '=' is kept, so values may themselves contain '='.
@@ -248,9 +275,16 @@ class ELEM_IO : ELEM
     public int pin;
     public int bit;
     /// <summary>
-    /// The constructor ignores str, so name, port, pin and bit keep their defaults.
+    /// str is a line as WriteToTextStream writes it, "INPUT Xstart PORTA:#0", which sets name, port
+    /// and bit; pin keeps its default.
     /// </summary>
-    public ELEM_IO(PLC PlcOwner,string str) : base(PlcOwner) { }
+    public ELEM_IO(PLC PlcOwner,string str) : base(PlcOwner)
+    {
+        string[] ss = str.Split(' ', ':', '#');
+        name = ss[1];
+        port = ss[2];
+        bit = Convert.ToInt32(ss[4]);
+    }
     public override string Marker() { return "IO"; }
 
     public override void WriteToTextStream(StreamWriter sw, string Indent)
