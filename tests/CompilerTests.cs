@@ -170,7 +170,7 @@ public class CompilerTests : IDisposable
     }
 
     [Fact]
-    public void LdLoading_ReadsTheTargetAndEveryElement()
+    public void Ld_ReadsTheTargetAndEveryElement()
     {
         string[] elements =
         {
@@ -185,11 +185,16 @@ public class CompilerTests : IDisposable
         Assert.Contains("CRYSTAL=4000000", lines);
         Assert.Contains("BAUD=2400", lines);
         Assert.Contains("COMPILED=prog.hex", lines);
+        Assert.Equal(2, lines.Count(line => line == "RUNG"));
+        // every element is read, and compiles to both outputs (a COMMENT to neither)
+        string code = CompileC(rungs);
+        string listing = CompileVM(Path.Combine(dir, "prog.ld2"));
         foreach (string marker in new[] { "CONTACTS", "COIL", "TON", "TOF", "RTO", "CTC", "MOVE", "EQU", "OSR", "OSF", "OPEN", "SHORT", "COMMENT", "PARALLEL", "SERIES" })
         {
             Assert.Contains(lines, line => line.StartsWith(marker));
+            Assert.True(marker == "COMMENT" || code.Contains("// BEGIN " + marker), marker);
+            Assert.True(marker == "COMMENT" || listing.Contains("; " + marker), marker);
         }
-        Assert.Equal(2, lines.Count(line => line == "RUNG"));
     }
 
     [Fact]
