@@ -69,8 +69,8 @@ class ELEM_CTC : ELEM_LEAF
         labelEnd = Compiler.AllocateLabelOneShot("CTC_End");
         bitStorage = Compiler.AllocateBitOneShot(name);
 
-        // if (!(StateInOut)) skip over;
-        Compiler.vmSkipIfBitClear(StateInOut);
+        // if (StateInOut) skip over;
+        Compiler.vmSkipIfBitSet(StateInOut);
         Compiler.vmGoto(labelEnd);
 
         // if (!storeBit) skip over;

@@ -579,7 +579,9 @@ class ELEM_TOF : ELEM_TIMER
         Compiler.vmStoreR(name);
         Compiler.vmLabel(l_tof_lbl);
         Compiler.vmSetBit(antiGlitchName);
-        // A true input skips the counting and jumps to the end.
+        // A true input clears the count, then skips the counting and jumps to the end.
+        Compiler.vmSkipIfBitClear(StateInOut);
+        Compiler.vmClear(name);
         Compiler.vmSkipIfBitClear(StateInOut);
         Compiler.vmGoto(l_tof_end);
         Compiler.vmLoadA(name);
@@ -590,6 +592,5 @@ class ELEM_TOF : ELEM_TIMER
         Compiler.vmInc(name);
         Compiler.vmSetBit(StateInOut);
         Compiler.vmLabel(l_tof_end);
-        Compiler.vmClear(name);
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -55,6 +56,44 @@ public class CompilerTests : IDisposable
     static string BitOf(string listing, string name)
     {
         return Regex.Match(listing, "; " + Regex.Escape(name) + " = (\\S+)").Groups[1].Value;
+    }
+
+    // every path through the listing from the line `from` to the next `to`, each as the lines it
+    // runs: a skip on a bit in `bits` follows its value, any other skip goes both ways
+    static List<string[]> Paths(string listing, string from, string to, Dictionary<string, bool> bits)
+    {
+        string section = listing.Substring(listing.IndexOf(from));
+        List<string> lines = new List<string>();
+        Dictionary<string, int> labels = new Dictionary<string, int>();
+        foreach (string line in section.Substring(0, section.IndexOf(to)).Split('\n'))
+        {
+            Match label = Regex.Match(line, "^(\\w+):");
+            if (label.Success)
+                labels[label.Groups[1].Value] = lines.Count;
+            lines.Add(line.Substring(label.Length).Trim());
+        }
+        List<string[]> paths = new List<string[]>();
+        Walk(lines, labels, 0, new string[0], bits, paths);
+        return paths;
+    }
+
+    static void Walk(List<string> lines, Dictionary<string, int> labels, int at, string[] ran, Dictionary<string, bool> bits, List<string[]> paths)
+    {
+        for (; at < lines.Count; at++)
+        {
+            string[] op = lines[at].Split('\t');
+            ran = ran.Append(lines[at]).ToArray();
+            bool set;
+            if (op[0] == "vmGoto")
+                at = labels[op[1]] - 1;
+            else if (!op[0].StartsWith("vmSkipIf"))
+                continue;
+            else if (!bits.TryGetValue(op[1], out set))
+                Walk(lines, labels, at + 2, ran, bits, paths);
+            else if (set == (op[0] == "vmSkipIfBitSet"))
+                at++;
+        }
+        paths.Add(ran);
     }
 
     // --- the jobs ---
@@ -312,6 +351,35 @@ public class CompilerTests : IDisposable
         Assert.Equal(labels.Length, labels.Distinct().Count());
         Assert.Equal(14, labels.Length);
         Assert.All(targets, target => Assert.Contains(target, labels));
+    }
+
+    [Fact]
+    public void VM_TofClearsItsCountOnlyWhileItsInputIsTrue()
+    {
+        string listing = CompileVM(WriteLd(Rung("CONTACTS Xstart 0", "TOF Toff 100000", "COIL Ylamp 0 0 0")));
+
+        foreach (bool input in new[] { false, true })
+        {
+            List<string[]> paths = Paths(listing, "; TOF", "; COIL", new Dictionary<string, bool> { ["PlcSysBits:#RungTop"] = input });
+            Assert.All(paths, path => Assert.Equal(input, path.Contains("vmClear\tToff")));
+            Assert.Equal(!input, paths.Any(path => path.Contains("vmInc\tToff")));
+        }
+    }
+
+    [Fact]
+    public void VM_CtcCountsOnlyWhenItsInputIsTrueAndItsStoreBitClear()
+    {
+        string listing = CompileVM(WriteLd(Rung("CONTACTS Xstart 0", "CTC Ccount 3", "COIL Ylamp 0 0 0")));
+        string store = Regex.Match(listing.Substring(listing.IndexOf("; CTC")), "vmPutBit\t(\\S+)").Groups[1].Value;
+
+        foreach (bool input in new[] { false, true })
+        {
+            foreach (bool stored in new[] { false, true })
+            {
+                List<string[]> paths = Paths(listing, "; CTC", "; COIL", new Dictionary<string, bool> { ["PlcSysBits:#RungTop"] = input, [store] = stored });
+                Assert.All(paths, path => Assert.Equal(input && !stored, path.Contains("vmInc\tCcount")));
+            }
+        }
     }
 
     [Fact]
