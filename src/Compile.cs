@@ -116,13 +116,12 @@ class ELEM_ONE_SHOT_RISING : ELEM_LEAF
 
     public override void WriteToTextStream(StreamWriter sw, String Indent)
     {
-        sw.WriteLine("{0} {1} {2}", Indent, Marker(), name);
+        sw.WriteLine("{0} {1}", Indent, Marker());
     }
 
     public override void CompilePass1(PLC_COMPILER Compiler)
     {
-        // The name is only assigned here. WriteToTextStream writes whatever value this field holds
-        // at that time.
+        // The name is only assigned here, and WriteToTextStream writes the marker alone.
         name = Compiler.AllocateBitOneShot("$osr");
     }
 
@@ -170,7 +169,7 @@ class ELEM_ONE_SHOT_FALLING : ELEM_LEAF
 
     public override void WriteToTextStream(StreamWriter sw, String Indent)
     {
-        sw.WriteLine("{0} {1} {2}", Indent, Marker(), name);
+        sw.WriteLine("{0} {1}", Indent, Marker());
     }
 
     public override void CompilePass1(PLC_COMPILER Compiler)
@@ -263,7 +262,7 @@ class ELEM_MOVE : ELEM_LEAF
         // A number cannot be assigned to. Compilation reports an error and emits no move.
         if (Module1.IsNumber(dest))
         {
-            Compiler.CompileError(String.Format("Move instruction: {0} not a valid destination.", dest));
+            Console.WriteLine("*ERROR* {0}", Compiler.CompileError(String.Format("Move instruction: {0} not a valid destination.", dest)));
             return;
         }
 

@@ -233,8 +233,8 @@ partial class PLC_COMPILER
         }
         else
         {
-            // The returned error text is discarded here; the duplicate symbol is simply not added.
-            CompileError(String.Format("Duplicate symbol {0}", Name));
+            // The duplicate symbol is not added, and the error is shown.
+            Console.WriteLine("*ERROR* {0}", CompileError(String.Format("Duplicate symbol {0}", Name)));
         }
     }
 
@@ -303,7 +303,7 @@ partial class PLC_COMPILER
         }
         else
         {
-            CompileError(String.Format("Duplicate symbol {0}", Name));
+            Console.WriteLine("*ERROR* {0}", CompileError(String.Format("Duplicate symbol {0}", Name)));
         }
     }
 

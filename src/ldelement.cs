@@ -43,14 +43,13 @@ class ELEM
     // Called by one compiler pass upon each element
     public virtual void CompilePass2C(PLC_COMPILER_C Compiler,string StateInOut)
     {
-	    // The format string has no placeholder, so the marker is not included in the message.
-	    Compiler.CompileError(String.Format("ELEM Compile Pass2 not programmed", Marker()));
+	    Compiler.CompileError(String.Format("ELEM Compile Pass2 not programmed : {0}", Marker()));
 	    return;
     }				
     // Called by one compiler pass upon each element
     public virtual void CompilePass2VM(PLC_COMPILER_VM Compiler, string StateInOut)
     {
-	    Compiler.CompileError(String.Format("ELEM Compile Pass2 not programmed", Marker()));
+	    Compiler.CompileError(String.Format("ELEM Compile Pass2 not programmed : {0}", Marker()));
 	    return ;
     }
 

@@ -58,6 +58,23 @@ public class CompilerTests : IDisposable
         return Regex.Match(listing, "; " + Regex.Escape(name) + " = (\\S+)").Groups[1].Value;
     }
 
+    // what a run writes to the console
+    static string ConsoleOf(Action run)
+    {
+        TextWriter stdout = Console.Out;
+        StringWriter console = new StringWriter();
+        Console.SetOut(console);
+        try
+        {
+            run();
+        }
+        finally
+        {
+            Console.SetOut(stdout);
+        }
+        return console.ToString();
+    }
+
     // every path through the listing from the line `from` to the next `to`, each as the lines it
     // runs: a skip on a bit in `bits` follows its value, any other skip goes both ways
     static List<string[]> Paths(string listing, string from, string to, Dictionary<string, bool> bits)
@@ -162,7 +179,7 @@ public class CompilerTests : IDisposable
             compiler.AllocateBit("b" + i);
         }
         compiler.AllocateBit("B0");
-        compiler.AddBit("b1", 1, "Other", "Bit0");
+        Assert.Contains("*ERROR* Duplicate symbol b1", ConsoleOf(() => compiler.AddBit("b1", 1, "Other", "Bit0")));
         string oneShot = compiler.AllocateBitOneShot("b");
         compiler.DumpBitsTable(table);
         string listing = table.ToString();
@@ -246,6 +263,7 @@ public class CompilerTests : IDisposable
         Assert.Contains("!!! Error : Move instruction: 'A' not a valid destination.", listing);
         Assert.DoesNotContain("Vdest not a valid destination", listing);
         Assert.Contains("vmStoreR\tVdest", listing);
+        Assert.Contains("*ERROR* Move instruction: 5 not a valid destination.", ConsoleOf(() => CompileC(Rung("MOVE 5 Vdest"))));
     }
 
     // --- reading back what /f:ld2 writes ---
@@ -271,6 +289,22 @@ public class CompilerTests : IDisposable
         string fromLd = CompileVM(ld);
         Assert.Contains("; Xstart = PORTA:#Bit0", fromLd);
         Assert.Equal(fromLd, CompileVM(Path.Combine(dir, "prog.ld2")));
+    }
+
+    [Fact]
+    public void OneShots_AreReadBackAfterACompile()
+    {
+        string ld2 = Path.Combine(dir, "prog.ld2");
+        PLC plc = new PLC();
+        plc.LoadFromFile(WriteLd(Rung("CONTACTS Xstart 0", "OSR", "OSF")));
+        PLC_COMPILER_VM compiler = new PLC_COMPILER_VM(new StringWriter());
+        compiler.Reset();
+        plc.CompilePass1(compiler);
+        plc.SaveToFile(ld2);
+
+        string again = ConvertLD2(ld2, "again.ld2");
+        Assert.Contains("OSR", again);
+        Assert.Contains("OSF", again);
     }
 
     [Fact]
