@@ -16,7 +16,7 @@ class PLC_SYMBOL
     {
         // Names compare case-insensitively with invariant culture, so "Motor" and "MOTOR" count as
         // the same symbol for every lookup and duplicate check.
-        return String.Equals(SymbolName, Name, StringComparison.InvariantCultureIgnoreCase); ;
+        return String.Equals(SymbolName, Name, StringComparison.InvariantCultureIgnoreCase);
     }
 }
 
@@ -62,7 +62,7 @@ class PLC_VAR_SYMBOL : PLC_SYMBOL
     }
 };
 
-partial class PLC_COMPILER
+class PLC_COMPILER
 {
     protected readonly List<PLC_LABEL_SYMBOL> Labels = new List<PLC_LABEL_SYMBOL>();
     protected readonly List<PLC_BIT_SYMBOL> Bits = new List<PLC_BIT_SYMBOL>();
@@ -139,10 +139,8 @@ partial class PLC_COMPILER
     {
         // Returns false and leaves Bit unchanged when no bit matches; the first match in insertion
         // order wins.
-        PLC_BIT_SYMBOL bit = null;
-        foreach (PLC_BIT_SYMBOL lbit in Bits)
+        foreach (PLC_BIT_SYMBOL bit in Bits)
         {
-            bit = lbit;
             if (bit.Match(Name))
             {
                 Bit = bit;
@@ -212,13 +210,12 @@ partial class PLC_COMPILER
     // hold yet
     public string AllocateLabelOneShot(string Prefix)
     {
-        int i = 0;
-        string Name = null;
+        int i;
         for (i = 0; IsLabelAllocated(Prefix + i); i++)
         {
         }
 
-        Name = Prefix + i;
+        string Name = Prefix + i;
         Labels.Add(new PLC_LABEL_SYMBOL(Name));
         return Name;
     }
@@ -248,8 +245,7 @@ partial class PLC_COMPILER
         }
         // other wise add the new bit
         int idx = BitAllocationCounter / 8;
-        int bit;
-        bit = (BitAllocationCounter % 8);
+        int bit = BitAllocationCounter % 8;
         // The counter advances even if AddBit later rejects the name as a duplicate, leaving that
         // bit position unused.
         BitAllocationCounter++;
@@ -269,8 +265,7 @@ partial class PLC_COMPILER
     public string AllocateBitOneShot(string Prefix)
     {
         // look for a none used name prefix+n
-        int i = 0;
-        string Name = null;
+        int i;
         // Tries Prefix0, Prefix1, ... and stops at the first name not yet held by a bit; only bits
         // are checked here, so a var or label with that name still hits the duplicate check in
         // AddBit.
@@ -279,7 +274,7 @@ partial class PLC_COMPILER
         }
 
         // then add the bit and return its name
-        Name = Prefix + i;
+        string Name = Prefix + i;
         AllocateBit(Name);
         return Name;
     }
@@ -313,10 +308,8 @@ partial class PLC_COMPILER
     public void AllocateVar(string Name, int VarSize, bool Unsigned)
     {
         // if already allocated, exit
-        PLC_VAR_SYMBOL fvar = null;
-        foreach (PLC_VAR_SYMBOL lvar in Vars)
+        foreach (PLC_VAR_SYMBOL fvar in Vars)
         {
-            fvar = lvar;
             if (fvar.Match(Name))
             {
                 // don't shrink when allocating a var already created
@@ -338,11 +331,9 @@ partial class PLC_COMPILER
     {
         // Writes one assembler comment line per bit, in allocation order, mapping the symbol to
         // its syntax name.
-        PLC_BIT_SYMBOL bit = null;
         sw.WriteLine(";=== Bits Table ===");
-        foreach (PLC_BIT_SYMBOL lbit in Bits)
+        foreach (PLC_BIT_SYMBOL bit in Bits)
         {
-            bit = lbit;
             sw.WriteLine("; {0} = {1}", bit.SymbolName, BitSyntaxName(bit.SymbolName));
         }
     }
@@ -488,14 +479,12 @@ class PLC_COMPILER_C : PLC_COMPILER
     // this part prepare the bits access macros
     public virtual void HeaderDefines()
     {
-            PLC_BIT_SYMBOL bit = null;
             foreach (PLC_BIT_SYMBOL lbit in Bits)
             {
-                bit = lbit;
                 // The outer loop only detects whether any bit lies in a non-expanded address
                 // space; the inner loop then writes all macros at once and the break stops the
                 // header from being emitted twice.
-                if (!ExpandBit(bit.SymbolName))
+                if (!ExpandBit(lbit.SymbolName))
                 {
                     // generate header only if we are not expanding any of the bits macros
                     // we may expand one address space, but not all
@@ -509,9 +498,8 @@ class PLC_COMPILER_C : PLC_COMPILER
                     swH.WriteLine(" *  and provide external functions");
                     swH.WriteLine(" */");
                     swH.WriteLine();
-                    foreach (PLC_BIT_SYMBOL ibit in Bits)
+                    foreach (PLC_BIT_SYMBOL bit in Bits)
                     {
-                        bit = ibit;
                         if (!ExpandBit(bit.SymbolName))
                         {
                             // Each bit gets get, assign, set and clear macros; set and clear
@@ -528,12 +516,10 @@ class PLC_COMPILER_C : PLC_COMPILER
     }
     public virtual void HeaderGlobals()
     {
-            PLC_VAR_SYMBOL var = null;
             swH.WriteLine();
             swH.WriteLine("/** PLC globals */");
-            foreach (PLC_VAR_SYMBOL lvar in Vars)
+            foreach (PLC_VAR_SYMBOL var in Vars)
             {
-                var = lvar;
                 if (var.varUnsigned)
                 { swH.WriteLine("unsigned int{0} {1};", var.varSize, VarSyntaxName(var.SymbolName)); }
                 else
@@ -561,10 +547,8 @@ class PLC_COMPILER_VM : PLC_COMPILER
     // here we take the bit name, and we return it as VAR:#BIT
     public override string BitSyntaxName(string Name)
     {
-        PLC_BIT_SYMBOL bit = null;
-        foreach (PLC_BIT_SYMBOL lbit in Bits)
+        foreach (PLC_BIT_SYMBOL bit in Bits)
         {
-            bit = lbit;
             if (bit.Match(Name))
             {
                 return String.Format("{0}:#{1}", bit.varName, bit.bitName);
@@ -615,7 +599,7 @@ class PLC_COMPILER_VM : PLC_COMPILER
 
     public void vmInitVar(string varName, int value, string comment)
     {
-        vmWarning("This code will be called once PLC run"); ;
+        vmWarning("This code will be called once PLC run");
         return;
     }
     public void vmLabel(string label)
@@ -696,8 +680,7 @@ class PLC_COMPILER_VM : PLC_COMPILER
     /// </summary>
     public void vmLoadA(int value, string comment)
     {
-        int ivalue = value;
-        vmWriteLine("vmLoadLiteralA", ivalue.ToString(), comment);
+        vmWriteLine("vmLoadLiteralA", value.ToString(), comment);
     }
     public void vmLoadA(string varSrc, string comment)
     {
@@ -713,8 +696,7 @@ class PLC_COMPILER_VM : PLC_COMPILER
     }
     public void vmLoadB(int value, string comment)
     {
-        int ivalue = value;
-        vmWriteLine("vmLoadLiteralB", ivalue.ToString(), comment);
+        vmWriteLine("vmLoadLiteralB", value.ToString(), comment);
     }
     public void vmLoadB(string varSrc, string comment)
     {
@@ -730,8 +712,7 @@ class PLC_COMPILER_VM : PLC_COMPILER
     }
     public void vmLoadR(int value, string comment)
     {
-        int ivalue = value;
-        vmWriteLine("vmLoadLiteralR", ivalue.ToString(), comment);
+        vmWriteLine("vmLoadLiteralR", value.ToString(), comment);
     }
     public void vmLoadR(string varSrc, string comment)
     {
@@ -785,6 +766,6 @@ class PLC_COMPILER_VM : PLC_COMPILER
     }
     public void vmGoto(string label, string comment)
     {
-        vmWriteLine("vmGoto", label, comment); ;
+        vmWriteLine("vmGoto", label, comment);
     }
 }
