@@ -30,10 +30,9 @@ class PLC : IDisposable
     /// </summary>
     public void LoadFromFile(string path)
     {
-        StreamReader sr = null;
-        string lin = null;
+        StreamReader sr = File.OpenText(path);
+        string lin;
         int LineCounter = 0;
-        sr = File.OpenText(path);
         while ((lin = sr.ReadLine()) != null)
         {
             LineCounter++;
@@ -55,10 +54,9 @@ class PLC : IDisposable
 
     public void SaveToFile(string path)
     {
-        StreamWriter sr = null;
-        sr = File.CreateText(path);
-        WriteToTextStream(sr, "");
-        sr.Close();
+        StreamWriter sw = File.CreateText(path);
+        WriteToTextStream(sw, "");
+        sw.Close();
     }
 
     /// <summary>
@@ -78,10 +76,7 @@ class PLC : IDisposable
     /// </summary>
     public int CycleTime()
     {
-        int CycleTime;
-
-        CycleTime = selTarget.cycleTime;
-        return CycleTime;
+        return selTarget.cycleTime;
 	}
 
     public virtual void CompilePass1(PLC_COMPILER Compiler)

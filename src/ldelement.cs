@@ -75,12 +75,10 @@ class ELEM_LIST : ELEM
     }
     public override void WriteToTextStream(StreamWriter sw, string Indent)
     {
-        ELEM item = null;
         // The list is written as its marker, children indented four spaces, then END.
         sw.WriteLine(Indent + Marker());
-        foreach (ELEM litem in items)
+        foreach (ELEM item in items)
         {
-            item = litem;
             item.WriteToTextStream(sw, Indent + "    ");
         }
         sw.WriteLine(Indent + "END");
@@ -88,42 +86,35 @@ class ELEM_LIST : ELEM
     }
     public override void CompilePass1(PLC_COMPILER Compiler)
     {
-        ELEM item;
-        foreach (ELEM litem in items)
+        foreach (ELEM item in items)
         {
-            item = litem;
             item.CompilePass1(Compiler);
         }
     }
     public override void CompilePass2C(PLC_COMPILER_C Compiler,string StateInOut)
     {
-        ELEM item;
-        foreach (ELEM litem in items)
+        foreach (ELEM item in items)
         {
-            item = litem;
             item.CompilePass2C(Compiler, StateInOut );
         }
     }
     // Called by one compiler pass upon each element
     public override void CompilePass2VM(PLC_COMPILER_VM Compiler, string StateInOut)
     {
-        ELEM item;
-        foreach (ELEM litem in items)
+        foreach (ELEM item in items)
         {
-            item = litem;
             item.CompilePass2VM(Compiler, StateInOut);
         }
     }		
 };	// class ELEM_LIST : ELEM
 
-partial class ELEM_IO_LIST : ELEM_LIST
+class ELEM_IO_LIST : ELEM_LIST
 {
     public ELEM_IO_LIST(PLC PlcOwner) : base(PlcOwner) { }
     public override string Marker() { return "IO_LIST"; }
     public override void LoadFromTextStream(StreamReader sr, ref int LineCounter)
     {
-        string lin = null;
-        lin = "";
+        string lin;
         while (true)
         {
             lin = sr.ReadLine();
@@ -199,14 +190,13 @@ class ELEM_TARGET : ELEM
         sw.WriteLine(Indent + "    CRYSTAL={0}", mcuClock);
         sw.WriteLine(Indent + "    BAUD={0}", baudRate);
         sw.WriteLine(Indent + "    COMPILED=" + compiled);	// save target compile name
-        ((ELEM_LIST)io_list).WriteToTextStream(sw, Indent + "    ");			// write IO List
+        io_list.WriteToTextStream(sw, Indent + "    ");			// write IO List
         sw.WriteLine(Indent + "END");// close
 	    return;
     }
     public override void LoadFromTextStream(StreamReader sr, ref int LineCounter)
     {
-        string lin = null;
-        lin = "";
+        string lin;
         while (true)
         {
             lin = sr.ReadLine();
@@ -239,7 +229,7 @@ class ELEM_TARGET : ELEM
     }
 
     public override void CompilePass1(PLC_COMPILER Compiler)
-    { ((ELEM_LIST)io_list).CompilePass1(Compiler); }
+    { io_list.CompilePass1(Compiler); }
     public override void CompilePass2C(PLC_COMPILER_C Compiler, string StateInOut)
     {
         Compiler.OutH(String.Format("// MICRO    = {0}", micro));
@@ -247,14 +237,14 @@ class ELEM_TARGET : ELEM
         Compiler.OutH(String.Format("// CRYSTAL  = {0}", mcuClock));
         Compiler.OutH(String.Format("// BAUD     = {0}", baudRate));
         Compiler.OutH(String.Format("// COMPILED = {0}", compiled));
-        ((ELEM_LIST)io_list).CompilePass2C(Compiler ,StateInOut );
+        io_list.CompilePass2C(Compiler ,StateInOut );
     }
     // Called by one compiler pass upon each element
     public override void CompilePass2VM(PLC_COMPILER_VM Compiler, string StateInOut)
     {
         Compiler.vmComment("");
         Compiler.vmComment("Target : "+micro);
-        ((ELEM_LIST)io_list).CompilePass2VM(Compiler, StateInOut);
+        io_list.CompilePass2VM(Compiler, StateInOut);
     }
 }
 
@@ -295,7 +285,7 @@ class ELEM_IO : ELEM
     {
         // IO bits go into addressing space 0, with the port as the var name and BitN as the bit
         // name.
-        Compiler.AddBit(name, 0, String.Format("{0}", port), String.Format("Bit{0}", bit));
+        Compiler.AddBit(name, 0, port, String.Format("Bit{0}", bit));
     }
     public override void CompilePass2C(PLC_COMPILER_C Compiler, string StateInOut)
     {   }
