@@ -11,8 +11,7 @@ class ELEM_RUNG : ELEM_LIST
 
     public override string Marker()
     {
-        String sMarker = "RUNG";
-        return sMarker;
+        return "RUNG";
     }
 
     /// <summary>
@@ -21,10 +20,9 @@ class ELEM_RUNG : ELEM_LIST
     /// </summary>
     public override void LoadFromTextStream(StreamReader sr, ref int LineCounter)
     {
-        String line = "";
-        ELEM_LIST elem = null;
+        String line;
+        ELEM_LIST elem;
 
-        line = "";
         while (true)
         {
             line = sr.ReadLine();
@@ -134,8 +132,7 @@ class ELEM_SERIES : ELEM_RUNG
 
     public override string Marker()
     {
-        string sMarker = "SERIES";
-        return sMarker;
+        return "SERIES";
     }
 
     /// <summary>
@@ -174,8 +171,7 @@ class ELEM_PARALLEL : ELEM_RUNG
 
     public override string Marker()
     {
-        String sMarker = "PARALLEL";
-        return sMarker;
+        return "PARALLEL";
     }
 
     /// <summary>
@@ -240,8 +236,7 @@ class ELEM_PROGRAM : ELEM_LIST
 
     public override string Marker()
     {
-        String sMarker = "PROGRAM";
-        return sMarker;
+        return "PROGRAM";
     }
 
     /// <summary>
@@ -250,9 +245,8 @@ class ELEM_PROGRAM : ELEM_LIST
     /// </summary>
     public override void LoadFromTextStream(StreamReader sr, ref int LineCounter)
     {
-        string line = "";
-        ELEM_RUNG elem = null;
-        line = "";
+        string line;
+        ELEM_RUNG elem;
 
         while (true)
         {
@@ -315,13 +309,11 @@ class ELEM_PROGRAM : ELEM_LIST
 
     public override void CompilePass2VM(PLC_COMPILER_VM Compiler, String StateInOut)
     {
-        ELEM_RUNG rung = null;
         // $mcr is forced on before the rungs, and each rung copies its state from it.
         Compiler.vmSetBit("$mcr", "master relay");
         foreach (ELEM_RUNG row in items)
         {
-            rung = (ELEM_RUNG)row;
-            rung.CompilePass2VM(Compiler, StateInOut);
+            row.CompilePass2VM(Compiler, StateInOut);
         }
     }
 }
