@@ -24,8 +24,7 @@ class ELEM_COMMENT : ELEM_LEAF
 
     public override string Marker()
     {
-        String sMarker = "COMMENT";
-        return sMarker;
+        return "COMMENT";
     }
 
     /// <summary>
@@ -50,13 +49,12 @@ class ELEM_OPEN : ELEM_LEAF
 
     public override string Marker()
     {
-        String sMarker = "OPEN";
-        return sMarker;
+        return "OPEN";
     }
 
     public override void WriteToTextStream(StreamWriter sw, string Indent)
     {
-        sw.WriteLine("{0}" + " " + "{1}", Indent, Marker());
+        sw.WriteLine("{0} {1}", Indent, Marker());
     }
  
 	/// <summary>
@@ -84,13 +82,12 @@ class ELEM_SHORT : ELEM_LEAF
 
     public override string Marker()
     {
-        String sMarker = "SHORT";
-        return sMarker;
+        return "SHORT";
     }
 
     public override void WriteToTextStream(StreamWriter sw, string Indent)
     {
-        sw.WriteLine("{0}" + " " + "{1}", Indent, Marker());
+        sw.WriteLine("{0} {1}", Indent, Marker());
     }
 
     /// <summary>
@@ -117,11 +114,9 @@ class ELEM_CONTACTS : ELEM_LEAF
 
     public ELEM_CONTACTS(PLC PlcOwner, string str) : base(PlcOwner)
     {
-        String[] ss = null;
-
         // The line is split on single spaces and at least three tokens are required, otherwise
         // indexing fails. Two consecutive spaces produce an empty token and shift the fields.
-        ss = str.Split(' ');
+        String[] ss = str.Split(' ');
         name = ss[1];
         // Any third token containing "1" or "negated" makes the contact negated. Everything else
         // is treated as normal.
@@ -137,19 +132,18 @@ class ELEM_CONTACTS : ELEM_LEAF
 
     public override string Marker()
     {
-        String sMarker = "CONTACTS";
-        return sMarker;
+        return "CONTACTS";
     }
 
     public override void WriteToTextStream(StreamWriter sw, string Indent)
     {
         if (negated)
         {
-            sw.WriteLine("{0}" + " " + "{1}" + " " + "{2}" + " " + "{3}", Indent, Marker(), name, "negated");
+            sw.WriteLine("{0} {1} {2} {3}", Indent, Marker(), name, "negated");
         }
         else
         {
-            sw.WriteLine("{0}" + " " + "{1}" + " " + "{2}" + " " + "{3}", Indent, Marker(), name, "normal");
+            sw.WriteLine("{0} {1} {2} {3}", Indent, Marker(), name, "normal");
         }
     }
 
@@ -206,11 +200,9 @@ class ELEM_COIL : ELEM_LEAF
     //-----------------------------------------------------------------------------
     public ELEM_COIL(PLC PlcOwner, string str) : base(PlcOwner)
     {
-        String[] ss = null;
-
         // Tokens 2 to 4 are the negated, set-only and reset-only flags, and all five tokens must
         // be present. A token containing "1", or the flag name in any case, sets the flag.
-        ss = str.Split(' ');
+        String[] ss = str.Split(' ');
         name = ss[1];
         if (ss[2].Contains("1") || ss[2].IndexOf("negated", StringComparison.InvariantCultureIgnoreCase) >= 0)
         {
@@ -240,14 +232,13 @@ class ELEM_COIL : ELEM_LEAF
 
     public override string Marker()
     {
-        String sMarker = "COIL";
-        return sMarker;
+        return "COIL";
     }
 
     public override void WriteToTextStream(StreamWriter sw, string Indent)
     {
         // emit 1 or 0 instead of true and false
-        sw.WriteLine("{0}" + " " + "{1}" + " " + "{2}" + " " + "{3}" + " " + "{4}" + " " + "{5}",
+        sw.WriteLine("{0} {1} {2} {3} {4} {5}",
                     Indent, Marker(), name, this.negated ? 1 : 0, this.setOnly ? 1 : 0, this.resetOnly ? 1 : 0);
     }
 
@@ -328,9 +319,7 @@ class ELEM_TIMER : ELEM_LEAF
 
     public ELEM_TIMER(PLC PlcOwner, string str) : base(PlcOwner)
     {
-        String[] ss = null;
-
-        ss = str.Split(' ');
+        String[] ss = str.Split(' ');
         name = ss[1];
         delay = Convert.ToInt32(ss[2]);
     }
@@ -355,13 +344,12 @@ class ELEM_TIMER : ELEM_LEAF
 
     public override string Marker()
     {
-        String sMarker = "TIMER";
-        return sMarker;
+        return "TIMER";
     }
 
     public override void WriteToTextStream(StreamWriter sw, string Indent)
     {
-        sw.WriteLine("{0}" + " " + "{1}" + " " + "{2}" + " " + "{3}", Indent, Marker(), name, delay);
+        sw.WriteLine("{0} {1} {2} {3}", Indent, Marker(), name, delay);
     }
 
     public override void CompilePass1(PLC_COMPILER Compiler)
@@ -387,17 +375,14 @@ class ELEM_RTO : ELEM_TIMER
 
     public ELEM_RTO(PLC PlcOwner, string str) : base(PlcOwner, str)
     {
-        String[] ss = null;
-
-        ss = str.Split(' ');
+        String[] ss = str.Split(' ');
         this.name = ss[1];
         this.delay = Convert.ToInt32( ss[2] );
     }
 
     public override string Marker()
     {
-        String sMarker = "RTO";
-        return sMarker;
+        return "RTO";
     }
 
 	/// <summary>
@@ -419,13 +404,8 @@ class ELEM_RTO : ELEM_TIMER
 
     public override void CompilePass2VM(PLC_COMPILER_VM Compiler, String StateInOut)
     {
-        String l_rto_elapsed;
-        String l_rto_end;
-
-        l_rto_elapsed = null;
-        l_rto_end = null;
-        l_rto_elapsed = Compiler.AllocateLabelOneShot("RTO_Elapsed");
-        l_rto_end = Compiler.AllocateLabelOneShot("RTO_End");
+        String l_rto_elapsed = Compiler.AllocateLabelOneShot("RTO_Elapsed");
+        String l_rto_end = Compiler.AllocateLabelOneShot("RTO_End");
         
         Compiler.vmComment("");
         Compiler.vmComment(Marker() + string.Format(" {0} delay={1} period={2}", name, delay, Period()));
@@ -452,17 +432,14 @@ class ELEM_TON : ELEM_TIMER
 
     public ELEM_TON(PLC PlcOwner, string str) : base(PlcOwner, str)
     {
-        String[] ss = null;
-
-        ss = str.Split(' ');
+        String[] ss = str.Split(' ');
         name = ss[1];
         delay = Convert.ToInt32(ss[2]);
     }
 
     public override string Marker()
     {
-        String sMarker = "TON";
-        return sMarker;
+        return "TON";
     }
 
 	/// <summary>
@@ -484,13 +461,8 @@ class ELEM_TON : ELEM_TIMER
 
     public override void CompilePass2VM(PLC_COMPILER_VM Compiler, String StateInOut)
     {
-        String l_ton_lbl;
-        String l_ton_end;
-
-        l_ton_lbl = null;
-        l_ton_end = null;
-        l_ton_lbl = Compiler.AllocateLabelOneShot("TON_Lbl");
-        l_ton_end = Compiler.AllocateLabelOneShot("TON_End");
+        String l_ton_lbl = Compiler.AllocateLabelOneShot("TON_Lbl");
+        String l_ton_end = Compiler.AllocateLabelOneShot("TON_End");
 
         Compiler.vmComment("");
         Compiler.vmComment(Marker() + String.Format(" {0} delay={1} period={2}", name, delay, Period()));
@@ -519,9 +491,7 @@ class ELEM_TOF : ELEM_TIMER
 
 	public ELEM_TOF(PLC PlcOwner, string str) : base(PlcOwner, str)
     {
-        String[] ss = null;
-
-        ss = str.Split(' ');
+        String[] ss = str.Split(' ');
         name = ss[1];
         delay = Convert.ToInt32(ss[2]);
 		antiGlitchName = "$" + name + "_antiglitch";
@@ -529,8 +499,7 @@ class ELEM_TOF : ELEM_TIMER
 
     public override string Marker()
     {
-        String sMarker = "TOF";
-        return sMarker;
+        return "TOF";
     }
 
     public override void CompilePass1(PLC_COMPILER Compiler)
@@ -561,16 +530,10 @@ class ELEM_TOF : ELEM_TIMER
 
     public override void CompilePass2VM(PLC_COMPILER_VM Compiler, String StateInOut)
     {
-        String l_tof_lbl;
-		String l_tof_end;
-
-        l_tof_lbl = null;
-		l_tof_end = null;
-
         Compiler.vmComment("");
         Compiler.vmComment(Marker() + String.Format(" {0} delay={1} period={2}", name, delay, Period()));
-        l_tof_lbl = Compiler.AllocateLabelOneShot("TOF_Lbl");
-        l_tof_end = Compiler.AllocateLabelOneShot("TOF_End");
+        String l_tof_lbl = Compiler.AllocateLabelOneShot("TOF_Lbl");
+        String l_tof_end = Compiler.AllocateLabelOneShot("TOF_End");
 	    Compiler.AllocateBit(antiGlitchName);
         Compiler.vmWarning("replace antiGlitch with vmInitVar()");
         Compiler.vmSkipIfBitClear(antiGlitchName);
