@@ -9,19 +9,16 @@ class ELEM_CTC : ELEM_LEAF
 
     public ELEM_CTC(PLC PlcOwner, String str) : base(PlcOwner)
     {
-        string[] t = null;
-
         // The text form is "CTC name max", split on single spaces, and t[0] is the marker. A
         // missing field throws IndexOutOfRangeException. A non-numeric max throws FormatException.
-        t = str.Split(new char[] { ' ' });
+        string[] t = str.Split(' ');
         name = t[1];
         max = Convert.ToInt32(t[2]);
     }
 
     public override String Marker()
     {
-        String str = "CTC";
-        return str;
+        return "CTC";
     }
 
     public override void WriteToTextStream(StreamWriter sw, String Indent)
@@ -49,7 +46,7 @@ class ELEM_CTC : ELEM_LEAF
         // The count wraps at max. With max = 3 it runs 0, 1, 2, 3, then 0 on the next rising edge.
         Compiler.OutC(String.Format("    if ( {0} <  {1}) // if ({2} < {1})", Compiler.VarSyntaxName(name), max, name));
         Compiler.OutC(String.Format("      {0}++; // {1}++", Compiler.VarSyntaxName(name), name));
-        Compiler.OutC(String.Format("    else "));
+        Compiler.OutC("    else ");
         Compiler.OutC(String.Format("      {0} = 0; // {1} = 0", Compiler.VarSyntaxName(name), name));
         // The store bit is updated after the count, so the next scan compares the new input with
         // this scan's input. The count moves only when the input is true now and was false last
@@ -60,14 +57,11 @@ class ELEM_CTC : ELEM_LEAF
 
     public override void CompilePass2VM(PLC_COMPILER_VM Compiler, String StateInOut)
     {
-        string labelEnd = null;
-        string bitStorage = null;
-
         Compiler.vmComment("");
-        Compiler.vmComment("" + Marker() + " " + name);
+        Compiler.vmComment(Marker() + " " + name);
 
-        labelEnd = Compiler.AllocateLabelOneShot("CTC_End");
-        bitStorage = Compiler.AllocateBitOneShot(name);
+        string labelEnd = Compiler.AllocateLabelOneShot("CTC_End");
+        string bitStorage = Compiler.AllocateBitOneShot(name);
 
         // if (StateInOut) skip over;
         Compiler.vmSkipIfBitSet(StateInOut);
@@ -110,8 +104,7 @@ class ELEM_ONE_SHOT_RISING : ELEM_LEAF
 
     public override String Marker()
     {
-        String str = "OSR";
-        return str;
+        return "OSR";
     }
 
     public override void WriteToTextStream(StreamWriter sw, String Indent)
@@ -140,11 +133,9 @@ class ELEM_ONE_SHOT_RISING : ELEM_LEAF
 
     public override void CompilePass2VM(PLC_COMPILER_VM Compiler, String StateInOut)
     {
-        String bitStore = null;
-
-        bitStore = Compiler.AllocateBitOneShot("StoreOSR");
+        String bitStore = Compiler.AllocateBitOneShot("StoreOSR");
         Compiler.vmComment("");
-        Compiler.vmComment("" + Marker() + " " + bitStore);
+        Compiler.vmComment(Marker() + " " + bitStore);
         Compiler.vmGetBit(StateInOut);
         Compiler.vmSkipIfBitClear(bitStore);
         Compiler.vmClearBit(StateInOut);
@@ -163,8 +154,7 @@ class ELEM_ONE_SHOT_FALLING : ELEM_LEAF
 
     public override String Marker()
     {
-        String str = "OSF";
-        return str;
+        return "OSF";
     }
 
     public override void WriteToTextStream(StreamWriter sw, String Indent)
@@ -196,15 +186,11 @@ class ELEM_ONE_SHOT_FALLING : ELEM_LEAF
 
     public override void CompilePass2VM(PLC_COMPILER_VM Compiler, String StateInOut)
     {
-        String bitStore = null;
-        String labelNext = null;
-        String labelEnd = null;
-
-        bitStore = Compiler.AllocateBitOneShot("StoreOSF");
-        labelNext = Compiler.AllocateLabelOneShot("OSF_Lbl");
-        labelEnd = Compiler.AllocateLabelOneShot("OSF_End");
+        String bitStore = Compiler.AllocateBitOneShot("StoreOSF");
+        String labelNext = Compiler.AllocateLabelOneShot("OSF_Lbl");
+        String labelEnd = Compiler.AllocateLabelOneShot("OSF_End");
         Compiler.vmComment("");
-        Compiler.vmComment("" + Marker() + " " + bitStore);
+        Compiler.vmComment(Marker() + " " + bitStore);
 
         //// test our input bit; if set then jump
         Compiler.vmGetBit(StateInOut);
@@ -235,18 +221,15 @@ class ELEM_MOVE : ELEM_LEAF
     public ELEM_MOVE(PLC PlcOwner, String str)
         : base(PlcOwner)
     {
-        string[] t = null;
-
         // The text form is "MOVE dest src", and t[0] is the marker.
-        t = str.Split(new char[] { ' ' });
+        string[] t = str.Split(' ');
         dest = t[1];
         src = t[2];
     }
 
     public override String Marker()
     {
-        String str = "MOVE";
-        return str;
+        return "MOVE";
     }
 
     public override void WriteToTextStream(StreamWriter sw, String Indent)
@@ -277,12 +260,10 @@ class ELEM_MOVE : ELEM_LEAF
 
     public override void CompilePass2VM(PLC_COMPILER_VM Compiler, String StateInOut)
     {
-        string labelNext = null;
-
-        labelNext = Compiler.AllocateLabelOneShot("MOVE_End");
+        string labelNext = Compiler.AllocateLabelOneShot("MOVE_End");
 
         Compiler.vmComment("");
-        Compiler.vmComment("" + Marker() + " " + dest + " = " + src);
+        Compiler.vmComment(Marker() + " " + dest + " = " + src);
         if (Module1.IsNumber(dest))
         {
             Compiler.vmError(String.Format("Move instruction: {0} not a valid destination.", dest));
@@ -309,18 +290,15 @@ class ELEM_EQU : ELEM_LEAF
 
     public ELEM_EQU(PLC PlcOwner, String str) : base(PlcOwner)
     {
-        string[] t = null;
-
         // The text form is "EQU op1 op2". Either operand may be a number or a variable.
-        t = str.Split(new char[] { ' ' });
+        string[] t = str.Split(' ');
         op1 = t[1];
         op2 = t[2];
     }
 
     public override String Marker()
     {
-        String str = "EQU";
-        return str;
+        return "EQU";
     }
 
     public override void WriteToTextStream(StreamWriter sw, String Indent)
@@ -330,18 +308,18 @@ class ELEM_EQU : ELEM_LEAF
 
     public override void CompilePass2C(PLC_COMPILER_C Compiler, String StateInOut)
     {
-        String lhs = null;
-        String rhs = null;
+        String lhs;
+        String rhs;
 
         if (Module1.IsNumber(op1))
-            lhs = String.Format("{0}", op1);
+            lhs = op1;
         else
-            lhs = String.Format("{0}", Compiler.VarSyntaxName(op1));
+            lhs = Compiler.VarSyntaxName(op1);
 
         if (Module1.IsNumber(op2))
-            rhs = String.Format("{0}", op2);
+            rhs = op2;
         else
-            rhs = String.Format("{0}", Compiler.VarSyntaxName(op2));
+            rhs = Compiler.VarSyntaxName(op2);
 
 		Compiler.Begin(Marker(), String.Format("{0} == {1}", lhs, rhs));
         // The rung can only be cleared here, never set. A false input stays false, and a true
@@ -352,11 +330,9 @@ class ELEM_EQU : ELEM_LEAF
 
     public override void CompilePass2VM(PLC_COMPILER_VM Compiler, String StateInOut)
     {
-        string labelNext = null;
-
-        labelNext = Compiler.AllocateLabelOneShot("EQU_End");
+        string labelNext = Compiler.AllocateLabelOneShot("EQU_End");
         Compiler.vmComment("");
-        Compiler.vmComment("" + Marker() + " " + op1 + " == " + op2);
+        Compiler.vmComment(Marker() + " " + op1 + " == " + op2);
 
         //// if the line is off goto to next element (line will stay clear)
         Compiler.vmSkipIfBitSet(StateInOut);
