@@ -123,7 +123,7 @@ internal class Module1
 	{
 		string[] commandLineArgs = Environment.GetCommandLineArgs();
 
-		Console.WriteLine("\nLDmicro Compiler usage : {0} <inputfile> [<outputfile>] [/options]\n\n", (object)Path.GetFileNameWithoutExtension(commandLineArgs[0]));
+		Console.WriteLine("\nLDmicro Compiler usage : {0} <inputfile> [<outputfile>] [/options]\n\n", Path.GetFileNameWithoutExtension(commandLineArgs[0]));
 
 		Console.WriteLine("\n!! All output files will be overwritted without warning !!");
 		Console.WriteLine("\nInput file format accepted :");
@@ -154,19 +154,12 @@ internal class Module1
 		string OutputFileName,
 		string[] args)
 	{
-		PLC_COMPILER_VM compiler;
-
-		PLC plc = null;
-		StreamWriter writer = null;
-
-		compiler = null;
-
-		plc = new PLC();
+		PLC plc = new PLC();
 		plc.LoadFromFile(InputFileName);
 
-		writer = File.CreateText(OutputFileName);
+		StreamWriter writer = File.CreateText(OutputFileName);
 
-		compiler = new PLC_COMPILER_VM(writer);
+		PLC_COMPILER_VM compiler = new PLC_COMPILER_VM(writer);
 
 		// Reset must precede pass 1, and pass 1 must precede pass 2, which uses what pass 1
 		// collected.
@@ -179,7 +172,7 @@ internal class Module1
 
 		writer.Close();
 
-		((IDisposable)plc).Dispose();
+		plc.Dispose();
 	}
 
 	internal static void Compile2C(
@@ -187,31 +180,21 @@ internal class Module1
 		string OutputFileName,
 		string[] args)
 	{
-		PLC plc = null;
-		StreamWriter codeWriter = null;
-		PLC_COMPILER_C compiler = null;
-		StreamWriter headerWriter = null;
-		string headerFileName = null;
-
-		headerWriter = null;
-		codeWriter = null;
-		compiler = null;
-
-		plc = new PLC();
+		PLC plc = new PLC();
 		plc.LoadFromFile(InputFileName);
 
 		// The header shares the output's base name with extension "h"; "out.c" gives "out.h".
-		headerFileName = Path.ChangeExtension(OutputFileName, "h");
+		string headerFileName = Path.ChangeExtension(OutputFileName, "h");
 
-		headerWriter = File.CreateText(headerFileName);
-		codeWriter = File.CreateText(OutputFileName);
+		StreamWriter headerWriter = File.CreateText(headerFileName);
+		StreamWriter codeWriter = File.CreateText(OutputFileName);
 
 		// The code file includes the header by file name only, so both must stay in the same
 		// directory.
 		codeWriter.WriteLine("#include \"{0}\"", Path.GetFileName(headerFileName));
 		codeWriter.WriteLine("");
 
-		compiler = new PLC_COMPILER_C(headerWriter, codeWriter);
+		PLC_COMPILER_C compiler = new PLC_COMPILER_C(headerWriter, codeWriter);
 
 		compiler.Reset();
 		plc.CompilePass1(compiler);
@@ -220,7 +203,7 @@ internal class Module1
 		codeWriter.Close();
 		headerWriter.Close();
 
-		((IDisposable)plc).Dispose();
+		plc.Dispose();
 	}
 
 	internal static void ConvertLD2(
@@ -228,15 +211,13 @@ internal class Module1
 		string OutputFileName,
 		string[] args)
 	{
-		PLC plc = null;
-
-		plc = new PLC();
+		PLC plc = new PLC();
 		plc.LoadFromFile(InputFileName);
 
 		Console.WriteLine("Convert to .ld2 file format : {0}", OutputFileName);
 		plc.SaveToFile(OutputFileName);
 
-		((IDisposable)plc).Dispose();
+		plc.Dispose();
 	}
 
 	internal static int Main(string[] args)
@@ -245,8 +226,6 @@ internal class Module1
 		string OutputFileName;
 
 		int result = 0;
-		InputFileName = null;
-		OutputFileName = null;
 
 		// Fewer than two arguments always shows help, so a lone input file is rejected; the second
 		// argument may be an option instead of an output name.
